@@ -1,7 +1,7 @@
 namespace PowerGui.AddOn.Impl {
 	using System.ComponentModel.Composition;
 	
-	using PowerGui.AddOn.Interfaces;
+	using global::PowerGui.AddOn.Interfaces;
 	using System.Windows.Forms;
 
 	/// <summary>

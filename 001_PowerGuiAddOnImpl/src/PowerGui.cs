@@ -10,13 +10,15 @@ namespace PowerGui.AddOn.Impl
     using Quest.PowerGUI.ScriptEditor.Shared.Debugger;
     using global::PowerGui.AddOn.Interfaces;
     using PowerGuiVsx.Core;
+    using PowerGuiVsx.Interfaces;
+    using Properties = PowerGuiVsx.Core.Properties;
     
     using System.Collections.Generic;
     using System.Windows.Forms;
 
     [PartCreationPolicy(CreationPolicy.Shared)]
     [Export(typeof(IPowerGui))]
-    public class PowerGui : IPowerGui
+    public class PowerGui : IPowerGui, IEditorFactory
     {
         #region fields
 
@@ -115,7 +117,7 @@ namespace PowerGui.AddOn.Impl
         }
 
 
-        [Import]
+        [Import(AllowDefault = true)]
         public Lazy<IConsole> Console { get; internal set; }
 
         public IScriptEditor CreateEditorInstance()

@@ -13,6 +13,7 @@ using Quest.PowerGUI.ScriptEditor;
 using Quest.PowerGUI.ScriptEditor.Shared;
 using Eval = System.Management.Automation.Runspaces;
 using PowerGui.AddOn.Interfaces;
+using PowerGuiVsx.Core;
 
 namespace PowerGui.AddOn.Impl
 {

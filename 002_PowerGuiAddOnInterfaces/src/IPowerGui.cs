@@ -6,6 +6,7 @@ namespace PowerGui.AddOn.Interfaces
     /// <summary>
     /// PowerGUI Add-on environment for the ISE.
     /// </summary>
+    [System.Runtime.InteropServices.Guid("8C2F4E1A-3B7D-4F6A-9E21-5D0B7C3A1F42")]
     public interface IPowerGui
     {
         /// <summary>

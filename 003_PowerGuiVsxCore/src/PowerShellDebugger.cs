@@ -10,15 +10,15 @@ using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
 using Quest.PowerGUI.ScriptEditor.Shared;
 using Quest.PowerGUI.ScriptEditor.Shared.Debugger;
-using Quest.PowerGui.AddIn;
-using Quest.PowerGui.AddIn.Core;
+using PowerGui.AddOn.Interfaces;
+using PowerGui.AddOn.Impl;
 using EventArgs = System.EventArgs;
 using SystemEvents = System;
 using SEPosition = Quest.PowerGUI.ScriptEditor.Shared.SEPosition;
 using PowerGuiVsx.Interfaces;
 using Microsoft.VisualStudio.TextManager.Interop;
 using System.Collections.Generic;
-using IDebugger = Quest.PowerGui.AddIn.IDebugger;
+using IDebugger = PowerGui.AddOn.Interfaces.IDebugger;
 
 namespace PowerGuiVsx.Core
 {
@@ -267,7 +267,7 @@ namespace PowerGuiVsx.Core
                     OnWriteError(param.Message);
                     break;
                 case Quest.PowerGUI.Engine.Shell.Host.HostWriteTypeEnum.Warning:
-                    OnWriteVerbose(param.Message);
+                    OnWriteWarning(param.Message);
                     break;
                 case Quest.PowerGUI.Engine.Shell.Host.HostWriteTypeEnum.WriteProgress:
                     OnWriteWarning(param.Message);
@@ -342,25 +342,25 @@ namespace PowerGuiVsx.Core
 
         public event System.EventHandler ScriptCompleted;
 
-        public event System.EventHandler<Quest.PowerGui.AddIn.EventArgs<Quest.PowerGui.AddIn.IPipelineStateInfo>> ScriptFailed;
+        public event System.EventHandler<PowerGui.AddOn.Interfaces.EventArgs<PowerGui.AddOn.Interfaces.IPipelineStateInfo>> ScriptFailed;
 
-        public event System.EventHandler<Quest.PowerGui.AddIn.EventArgs<Quest.PowerGui.AddIn.IScriptPosition>> ScriptSuspended;
+        public event System.EventHandler<PowerGui.AddOn.Interfaces.EventArgs<PowerGui.AddOn.Interfaces.IScriptPosition>> ScriptSuspended;
 
         public event System.EventHandler ScriptResumed;
 
-        public event System.EventHandler<Quest.PowerGui.AddIn.EventArgs<PowerGuiVsx.Interfaces.IScriptEditor, bool>> ActivateEditor;
+        public event System.EventHandler<PowerGui.AddOn.Interfaces.EventArgs<PowerGui.AddOn.Interfaces.IScriptEditor, bool>> ActivateEditor;
 
-        public event System.EventHandler<Quest.PowerGui.AddIn.EventArgs<string>> Write;
+        public event System.EventHandler<PowerGui.AddOn.Interfaces.EventArgs<string>> Write;
 
-        public event System.EventHandler<Quest.PowerGui.AddIn.EventArgs<string>> WriteWarning;
+        public event System.EventHandler<PowerGui.AddOn.Interfaces.EventArgs<string>> WriteWarning;
 
-        public event System.EventHandler<Quest.PowerGui.AddIn.EventArgs<string>> WriteError;
+        public event System.EventHandler<PowerGui.AddOn.Interfaces.EventArgs<string>> WriteError;
 
-        public event System.EventHandler<Quest.PowerGui.AddIn.EventArgs<string>> WriteVerbose;
+        public event System.EventHandler<PowerGui.AddOn.Interfaces.EventArgs<string>> WriteVerbose;
 
-        public event System.EventHandler<Quest.PowerGui.AddIn.EventArgs<string>> WriteDebug;
+        public event System.EventHandler<PowerGui.AddOn.Interfaces.EventArgs<string>> WriteDebug;
 
-        public event System.EventHandler<Quest.PowerGui.AddIn.EventArgs<System.Management.Automation.ProgressRecord>> WriteProgress;
+        public event System.EventHandler<PowerGui.AddOn.Interfaces.EventArgs<System.Management.Automation.ProgressRecord>> WriteProgress;
 
         public System.Management.Automation.Runspaces.Runspace Runspace 
         {

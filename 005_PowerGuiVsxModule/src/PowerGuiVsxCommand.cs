@@ -10,14 +10,14 @@ namespace PowerGuiVsx.Module
   /// </summary>
   public abstract class PowerGuiVsxCommand : PSCmdlet
   {
-    private static IPowerGUIVsxPackage _package;
+    private static IPowerGUIExtPackage _package;
     
-    public static void Intialize(IPowerGUIVsxPackage package)
+    public static void Intialize(IPowerGUIExtPackage package)
     {
       Package = package;
     }
    
-    protected static IPowerGUIVsxPackage Package 
+    protected static IPowerGUIExtPackage Package 
     { 
       get
       {

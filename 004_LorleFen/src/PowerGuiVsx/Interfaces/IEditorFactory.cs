@@ -1,0 +1,9 @@
+namespace PowerGuiVsx.Interfaces
+{
+    /// <summary>
+    /// Creates the script editors; handed to the debugger launch.
+    /// </summary>
+    public interface IEditorFactory
+    {
+    }
+}
