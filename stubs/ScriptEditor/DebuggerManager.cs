@@ -49,6 +49,7 @@ namespace Quest.PowerGUI.ScriptEditor.Shared.Debugger
         private readonly List<KeyValuePair<PSSyntaxEditorControl, Indicator>> _breakpoints = new List<KeyValuePair<PSSyntaxEditorControl, Indicator>>();
         private readonly string _breakFlag = Path.Combine(Path.GetTempPath(), "break-" + Guid.NewGuid().ToString("N"));
         private Process _process;
+        private int _scriptProcessId;
         private SEPosition _position;
 
         public DebuggerManager(SettingsManager settingsManager, IDebuggerUserSettings userSettings)
@@ -109,6 +110,7 @@ namespace Quest.PowerGUI.ScriptEditor.Shared.Debugger
                 StandardErrorEncoding = Encoding.UTF8
             };
             var loaded = new List<SnapinInfo>();
+            _scriptProcessId = 0;
             using (_process = Process.Start(start))
             {
                 _process.ErrorDataReceived += (s, e) => { if (e.Data != null) Write(HostWriteTypeEnum.Error, e.Data); };
@@ -117,7 +119,8 @@ namespace Quest.PowerGUI.ScriptEditor.Shared.Debugger
                 while ((line = _process.StandardOutput.ReadLine()) != null)
                 {
                     string[] parts = line.Split(new[] { '|' }, 6);
-                    if (line.StartsWith("##SUSPEND|")) Suspend(parts[1], int.Parse(parts[2]));
+                    if (line.StartsWith("##PID|")) _scriptProcessId = int.Parse(parts[1]);
+                    else if (line.StartsWith("##SUSPEND|")) Suspend(parts[1], int.Parse(parts[2]));
                     else if (line.StartsWith("##PROGRESS|")) Write(new ProgressRecord(int.Parse(parts[1]), parts[2], parts[3]));
                     else if (line.StartsWith("##MODULE|")) loaded.Add(new SnapinInfo { Name = parts[1], Path = parts[2], Type = SnapinType.Module });
                     else if (line.StartsWith("##FAILED|"))
@@ -165,13 +168,16 @@ namespace Quest.PowerGUI.ScriptEditor.Shared.Debugger
             File.WriteAllText(_breakFlag, string.Empty);
         }
 
+        /// <summary>
+        /// Ends the process that runs the script; pwsh may be a launcher of it.
+        /// </summary>
         public void StopDebug()
         {
             try
             {
-                _process.Kill();
+                (_scriptProcessId > 0 ? Process.GetProcessById(_scriptProcessId) : _process).Kill();
             }
-            catch (InvalidOperationException)
+            catch (Exception exception) when (exception is InvalidOperationException || exception is ArgumentException)
             {
                 // the script has ended already
             }
@@ -334,9 +340,10 @@ namespace Quest.PowerGUI.Engine.Shell
 
         internal string CreateWrapper(string script, bool breaking, IEnumerable<KeyValuePair<string, int>> breakpoints, string breakFlag)
         {
-            var text = new StringBuilder("$PSStyle.OutputRendering = 'PlainText'\n$VerbosePreference = 'Continue'\n$DebugPreference = 'Continue'\n");
+            var text = new StringBuilder("[Console]::WriteLine(\"##PID|$PID\")\n$PSStyle.OutputRendering = 'PlainText'\n");
             foreach (string module in Imports)
                 text.AppendLine("Import-Module " + Literal(module));
+            text.AppendLine("$VerbosePreference = 'Continue'\n$DebugPreference = 'Continue'");
             foreach (KeyValuePair<string, object> variable in Runspace.SessionStateProxy.Variables)
                 text.AppendLine("$global:" + variable.Key + " = " + Literal(variable.Value));
             text.AppendLine("function Write-Progress { param([string]$Activity, [string]$Status, [int]$Id) [Console]::WriteLine(\"##PROGRESS|$Id|$Activity|$Status\") }");
@@ -350,7 +357,7 @@ namespace Quest.PowerGUI.Engine.Shell
                     text.AppendLine("Set-PSBreakpoint -Script " + Literal(other.Key) + " -Line " + other.Value + " -Action $stop | Out-Null");
             }
             text.AppendLine("try { & " + Literal(script) + " } catch { [Console]::WriteLine('##FAILED|' + $_.InvocationInfo.ScriptName + '|' + $_.InvocationInfo.ScriptLineNumber + '|' + $_.InvocationInfo.OffsetInLine + '|' + $_.FullyQualifiedErrorId + '|' + $_.Exception.Message) }");
-            text.AppendLine("Get-Module | ForEach-Object { [Console]::WriteLine('##MODULE|' + $_.Name + '|' + $_.Path) }");
+            text.AppendLine("Get-Module | Where-Object ModuleBase -notlike \"$PSHOME*\" | ForEach-Object { [Console]::WriteLine('##MODULE|' + $_.Name + '|' + $_.Path) }");
             string wrapper = Path.Combine(Path.GetTempPath(), "run-" + Guid.NewGuid().ToString("N") + ".ps1");
             File.WriteAllText(wrapper, text.ToString());
             return wrapper;
