@@ -20,25 +20,29 @@ namespace VisualStudio
 {
     public class Ide : IOleServiceProvider
     {
-        private readonly Dictionary<Guid, object> _services = new Dictionary<Guid, object>();
         private readonly Dictionary<Guid, IVsPackage> _packages = new Dictionary<Guid, IVsPackage>();
         private readonly List<IDebugEventCallback2> _debugCallbacks = new List<IDebugEventCallback2>();
 
         public Ide(string registryRoot)
         {
             RegistryRoot = registryRoot;
-            _services[typeof(SVsActivityLog).GUID] = Forwarder.Create(typeof(IVsActivityLog), this);
-            _services[typeof(SLocalRegistry).GUID] = Forwarder.Create(typeof(ILocalRegistry2), this);
-            _services[typeof(SVsShell).GUID] = Shell = (IVsShell)Forwarder.Create(typeof(IVsShell), this);
-            _services[typeof(SVsShellDebugger).GUID] = Debugger = (IVsDebugger)Forwarder.Create(typeof(IVsDebugger), this);
-            _services[typeof(SVsUIShell).GUID] = UIShell = (IVsUIShell)Forwarder.Create(typeof(IVsUIShell), this);
-            _services[typeof(EnvDTE.DTE).GUID] = Forwarder.Create(typeof(EnvDTE.DTE), this);
+            Services[typeof(SVsActivityLog).GUID] = Forwarder.Create(typeof(IVsActivityLog), this);
+            Services[typeof(SLocalRegistry).GUID] = Forwarder.Create(typeof(ILocalRegistry2), this);
+            Services[typeof(SVsShell).GUID] = Shell = (IVsShell)Forwarder.Create(typeof(IVsShell), this);
+            Services[typeof(SVsShellDebugger).GUID] = Debugger = (IVsDebugger)Forwarder.Create(typeof(IVsDebugger), this);
+            Services[typeof(SVsUIShell).GUID] = UIShell = (IVsUIShell)Forwarder.Create(typeof(IVsUIShell), this);
+            Services[typeof(EnvDTE.DTE).GUID] = Forwarder.Create(typeof(EnvDTE.DTE), this);
         }
 
         /// <summary>
         /// Registry key of this IDE under the current user, such as Software\Microsoft\VisualStudio\10.0.
         /// </summary>
-        public string RegistryRoot { get; private set; }
+        public string RegistryRoot { get; set; }
+
+        /// <summary>
+        /// The IDE's services by their Guid.
+        /// </summary>
+        public Dictionary<Guid, object> Services { get; } = new Dictionary<Guid, object>();
 
         public IVsShell Shell { get; private set; }
         public IVsDebugger Debugger { get; private set; }
@@ -59,7 +63,7 @@ namespace VisualStudio
         public int QueryService(ref Guid guidService, ref Guid riid, out IntPtr ppvObject)
         {
             object service;
-            ppvObject = _services.TryGetValue(guidService, out service) ? Marshal.GetIUnknownForObject(service) : IntPtr.Zero;
+            ppvObject = Services.TryGetValue(guidService, out service) ? Marshal.GetIUnknownForObject(service) : IntPtr.Zero;
             return service != null ? VSConstants.S_OK : VSConstants.E_NOINTERFACE;
         }
 
@@ -133,12 +137,37 @@ namespace VisualStudio
             int size = Marshal.SizeOf(typeof(VsDebugTargetInfo));
             for (int i = 0; i < cTargets; i++)
             {
-                LaunchedTargets.Add((VsDebugTargetInfo)Marshal.PtrToStructure(rgDebugTargetInfo + i * size, typeof(VsDebugTargetInfo)));
+                LaunchedTargets.Add(ReadTarget(rgDebugTargetInfo + i * size));
                 Guid created = typeof(IDebugProgramCreateEvent2).GUID;
                 foreach (IDebugEventCallback2 callback in _debugCallbacks)
                     callback.Event(null, null, null, null, new ProgramCreateEvent(), ref created, 0);
             }
             return VSConstants.S_OK;
+        }
+
+        /// <summary>
+        /// Reads a target field by field: Mono cannot turn the structure's BSTRs back into strings.
+        /// </summary>
+        private static VsDebugTargetInfo ReadTarget(IntPtr pointer)
+        {
+            object info = new VsDebugTargetInfo();
+            foreach (FieldInfo field in typeof(VsDebugTargetInfo).GetFields())
+            {
+                IntPtr at = pointer + (int)Marshal.OffsetOf(typeof(VsDebugTargetInfo), field.Name);
+                Type type = field.FieldType;
+                if (type == typeof(string))
+                    field.SetValue(info, Marshal.ReadIntPtr(at) == IntPtr.Zero ? null : Marshal.PtrToStringBSTR(Marshal.ReadIntPtr(at)));
+                else if (type == typeof(Guid))
+                    field.SetValue(info, new Guid(Enumerable.Range(0, 16).Select(i => Marshal.ReadByte(at, i)).ToArray()));
+                else if (type == typeof(IntPtr))
+                    field.SetValue(info, Marshal.ReadIntPtr(at));
+                else
+                {
+                    int value = Marshal.ReadInt32(at);
+                    field.SetValue(info, type.IsEnum ? Enum.ToObject(type, value) : type == typeof(uint) ? (object)(uint)value : value);
+                }
+            }
+            return (VsDebugTargetInfo)info;
         }
 
         // IVsUIShell
