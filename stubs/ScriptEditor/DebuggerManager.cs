@@ -84,17 +84,21 @@ namespace Quest.PowerGUI.ScriptEditor.Shared.Debugger
 
         public void Execute(ScriptProvider provider, RunScriptMode mode)
         {
-            string file = provider.ScriptName;
+            string file = provider.ScriptName, textFile = null;
             if (file == null)
             {
-                file = Path.Combine(Path.GetTempPath(), "script-" + Guid.NewGuid().ToString("N") + ".ps1");
+                file = textFile = Path.Combine(Path.GetTempPath(), "script-" + Guid.NewGuid().ToString("N") + ".ps1");
                 File.WriteAllText(file, provider.Script);
             }
             DebugEnabled = mode == RunScriptMode.Debug;
             State = ShellExecutingState.Running;
             File.Delete(_breakFlag);
             string wrapper = Shell.CreateWrapper(Path.GetFullPath(file), DebugEnabled && _userSettings.UseBreaking, Breakpoints, _breakFlag);
-            new Thread(() => Run(wrapper)) { IsBackground = true }.Start();
+            new Thread(() =>
+            {
+                Run(wrapper);
+                if (textFile != null) File.Delete(textFile);
+            }) { IsBackground = true }.Start();
         }
 
         private void Run(string wrapper)

@@ -80,17 +80,17 @@ namespace Quest.PowerGUI.ScriptEditor.Shared
         {
             byte[] bytes = File.ReadAllBytes(filename);
             Encoding encoding = Encoding.Default;
+            int skip = 0;
             foreach (Encoding marked in new[] { new UTF8Encoding(true), Encoding.Unicode, Encoding.BigEndianUnicode })
             {
                 byte[] mark = marked.GetPreamble();
-                if (bytes.Length >= mark.Length && mark.Length > 0 && mark.SequenceEqual(bytes.Take(mark.Length)))
+                if (bytes.Take(mark.Length).SequenceEqual(mark))
                 {
                     encoding = marked;
+                    skip = mark.Length;
                     break;
                 }
             }
-            int skip = encoding.GetPreamble().Length;
-            if (encoding == Encoding.Default) skip = 0;
             Text = encoding.GetString(bytes, skip, bytes.Length - skip);
             Document.Filename = Path.GetFullPath(filename);
             return encoding;
