@@ -125,7 +125,7 @@ namespace Quest.PowerGUI.ScriptEditor.Shared.Debugger
                     string[] parts = line.Split(new[] { '|' }, 6);
                     if (line.StartsWith("##PID|")) _scriptProcessId = int.Parse(parts[1]);
                     else if (line.StartsWith("##SUSPEND|")) Suspend(parts[1], int.Parse(parts[2]));
-                    else if (line.StartsWith("##PROGRESS|")) Write(new ProgressRecord(int.Parse(parts[1]), parts[2], parts[3]));
+                    else if (line.StartsWith("##PROGRESS|")) Write(HostWriteTypeEnum.Record, null, new ProgressRecord(int.Parse(parts[1]), parts[2], parts[3]));
                     else if (line.StartsWith("##MODULE|")) loaded.Add(new SnapinInfo { Name = parts[1], Path = parts[2], Type = SnapinType.Module });
                     else if (line.StartsWith("##FAILED|"))
                         ScriptFailed?.Invoke(this, new PipelineStateInfoEventArgs
@@ -187,14 +187,9 @@ namespace Quest.PowerGUI.ScriptEditor.Shared.Debugger
             }
         }
 
-        private void Write(HostWriteTypeEnum type, string message)
+        private void Write(HostWriteTypeEnum type, string message, ProgressRecord record = null)
         {
-            PSHost.DebuggerManager?.HostCallBack?.Invoke(this, new HostWriteCallbackParameter { WriteType = type, Message = message });
-        }
-
-        private void Write(ProgressRecord record)
-        {
-            PSHost.DebuggerManager?.HostCallBack?.Invoke(this, new HostWriteCallbackParameter { WriteType = HostWriteTypeEnum.Record, Record = record });
+            PSHost.DebuggerManager?.HostCallBack?.Invoke(this, new HostWriteCallbackParameter { WriteType = type, Message = message, Record = record });
         }
 
         public void PSSyntaxEditorControl_ToggleBreakpoint(PSSyntaxEditorControl editor, int offset, bool simpleAlgorithm)
