@@ -30,6 +30,8 @@ namespace Tests
                 Assert.Equal(Keys.F8, ToggleBreakpoint);
                 bindings["Debug.ToggleBreakpoint"] = new object[] { "Global::Control", "Text Editor::F2" };
                 Assert.Equal(Keys.Control | Keys.F2, ToggleBreakpoint);
+                bindings["Debug.ToggleBreakpoint"] = new object[] { "Global::Ctrl+Shift+F9" };
+                Assert.Equal(Keys.Control | Keys.Shift | Keys.F9, ToggleBreakpoint);
             }
             finally
             {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using PowerGui.AddOn.Impl;
+using PowerGuiVsx.Core;
 using Xunit;
 
 namespace Tests
@@ -46,6 +47,17 @@ namespace Tests
 
             Assert.Equal(new[] { "Started:", "Write:one", "Suspended:" + editor.FileName + "|2|1|6", "Resumed:", "Write:two", "Write:three",
                 "Suspended:" + editor.FileName + "|4|1|20", "Resumed:", "Write:four", "Completed:" }, events);
+
+            var debugger = (PowerShellDebugger)_ide.PowerGui.Debugger;
+            debugger.UseBreaking = false;
+            try
+            {
+                Assert.Equal(new[] { "Started:", "Write:one", "Write:two", "Write:three", "Write:four", "Completed:" }, _ide.Run(debugger.Execute));
+            }
+            finally
+            {
+                debugger.UseBreaking = true;
+            }
             editor.Dispose();
         }
 

@@ -59,13 +59,16 @@ namespace PowerGui.AddOn.Impl
         public void Initialize()
         {
             // Unlocked fast path; the flag is set only after setup completes under the lock, so a
-            // second caller racing past this check still serializes on Locker. The flag is static
-            // while the instance is Shared, so initialization happens once per process.
+            // second caller racing past this check waits on Locker and then finds it set. The flag
+            // is static while the instance is Shared, so initialization happens once per process.
             if (initialized)
                 return;
 
             lock (Locker)
             {
+                if (initialized)
+                    return;
+
                 try
                 {
                     // If the installation cannot be found, the exception is swallowed: Installed
@@ -147,17 +150,25 @@ namespace PowerGui.AddOn.Impl
                 _syntaxEditors.Add(scriptEditor);
             }
 
-            // The editor is registered before loading, so it is tracked and removed on dispose
-            // even if LoadFile throws.
-            scriptEditor.LoadFile(filename);
+            // The editor is registered before loading; if LoadFile throws, it is disposed, which
+            // removes it from the list again.
+            try
+            {
+                scriptEditor.LoadFile(filename);
+            }
+            catch
+            {
+                scriptEditor.Dispose();
+                throw;
+            }
             return scriptEditor;
         }
 
         public IEnumerable<IScriptEditor> Editors
         {
-            // Returns the live list without the lock; enumerating it while editors are created or
-            // disposed can fail.
-            get { return _syntaxEditors; }
+            // A copy taken under the lock, so it can be enumerated while editors are created or
+            // disposed.
+            get { lock (Locker) return _syntaxEditors.ToList(); }
         }
 
         public bool Installed

@@ -77,6 +77,7 @@ namespace PowerGuiVsx.Core
                 Trace.WriteLine("Failed to advise the UI of debug events.");
                 if (ptr != IntPtr.Zero)
                 {
+                    Marshal.DestroyStructure(ptr, typeof(VsDebugTargetInfo));
                     Marshal.FreeCoTaskMem(ptr);
                 }
             }
@@ -104,6 +105,7 @@ namespace PowerGuiVsx.Core
                 {
                     if (ptr != IntPtr.Zero)
                     {
+                        Marshal.DestroyStructure(ptr, typeof(VsDebugTargetInfo));
                         Marshal.FreeCoTaskMem(ptr);
                     }
                 }

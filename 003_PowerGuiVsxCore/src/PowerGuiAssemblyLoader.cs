@@ -74,9 +74,8 @@ namespace PowerGuiVsx.Core
                 Trace.WriteLine(exception.Message);
             }
 
-            // GetInstallPath always returns true, even when no matching product is found and the
-            // exception is caught; callers must check InstallPath for an empty value instead.
-            return true;
+            // False when no matching product was found or the search failed.
+            return !string.IsNullOrEmpty(InstallPath);
         }
 
         public static Assembly LoadAssemblies()
@@ -106,7 +105,7 @@ namespace PowerGuiVsx.Core
                 }
                 catch (Exception exception)
                 {
-                    Log.Debug("Failed to load assembly [{0}]. This may not be an error.", exception);
+                    Log.Debug(string.Format("Failed to load assembly [{0}]. This may not be an error.", assemblyName), exception);
                 }
             }
 

@@ -51,7 +51,7 @@ namespace PowerGuiVsx.Core
                 // handler is attached exactly once for the life of the manager.
                 if (_manager == null)
                 {
-                    _manager = new DebuggerManager(ConfigLoader.SettingsManager, new PowerShellDebugger());
+                    _manager = new DebuggerManager(ConfigLoader.SettingsManager, this);
                     // The shared host has to point at this manager before any script runs, so host
                     // output reaches HostCallback.
                     DebuggerManager.PSHost.DebuggerManager = _manager;
@@ -125,7 +125,10 @@ namespace PowerGuiVsx.Core
             {
                 Trace.WriteLine("Failed to advise the UI of debug events.");
                 if (pInfo != IntPtr.Zero)
+                {
+                    Marshal.DestroyStructure(pInfo, typeof(VsDebugTargetInfo));
                     Marshal.FreeCoTaskMem(pInfo);
+                }
             }
             else
             {
@@ -154,7 +157,10 @@ namespace PowerGuiVsx.Core
                 finally
                 {
                     if (pInfo != IntPtr.Zero)
+                    {
+                        Marshal.DestroyStructure(pInfo, typeof(VsDebugTargetInfo));
                         Marshal.FreeCoTaskMem(pInfo);
+                    }
                 }
             }
         }

@@ -58,8 +58,8 @@ namespace PowerGuiVsx.Module
         // A missing or malformed ProductVersion leaves productVersion null rather than failing.
         Version.TryParse((string)subkey.GetValue("ProductVersion"), out productVersion);
 
-        // Falls back to the "Default" value when no Description exists.
-        var description = (string)subkey.GetValue("Description") ?? (string)subkey.GetValue("Default");
+        // Falls back to the key's unnamed default value when no Description exists.
+        var description = (string)subkey.GetValue("Description") ?? (string)subkey.GetValue("");
 
         var vsPackage = new VsPackage
         {
@@ -74,8 +74,12 @@ namespace PowerGuiVsx.Module
           Description = description
         };
 
+        subkey.Close();
         WriteObject(vsPackage);
       }
+
+      packagesKey.Close();
+      rootKey.Close();
 
     }
   }

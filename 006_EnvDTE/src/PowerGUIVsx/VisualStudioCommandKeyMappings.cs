@@ -78,9 +78,10 @@ namespace PowerGUIVsx
 
 		private static List<string> GetBindings(IEnumerable<object> bindings)
 		{
-			// Drops the scope prefix before "::", so "Global::Ctrl+F9" becomes "Ctrl+F9"; a
-			// binding without "::" is kept whole.
-			List<string> _bindings = bindings.Select(binding => binding.ToString().IndexOf("::") >= 0 ? binding.ToString().Substring(binding.ToString().IndexOf("::") + 2) : binding.ToString()).ToList();
+			// Drops the scope prefix before "::" and splits the rest into its keys, so
+			// "Global::Ctrl+F9" becomes "Control" and "F9"; "Ctrl" is the IDE's name for Control.
+			List<string> _bindings = bindings.Select(binding => binding.ToString().IndexOf("::") >= 0 ? binding.ToString().Substring(binding.ToString().IndexOf("::") + 2) : binding.ToString())
+				.SelectMany(binding => binding.Replace("Ctrl", "Control").Split('+')).ToList();
 		    return _bindings;
 		}
 	}
