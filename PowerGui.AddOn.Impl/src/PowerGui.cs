@@ -100,13 +100,13 @@ namespace PowerGui.AddOn.Impl
                 {
                     // Filenames are compared case-insensitively; if two editors hold the same
                     // file, the first one added wins.
-                    PsControlWrapper m = _syntaxEditors.FirstOrDefault(
+                    PsControlWrapper match = _syntaxEditors.FirstOrDefault(
                            editor => String.Equals(editor.Document.Filename, arg.FileName, StringComparison.CurrentCultureIgnoreCase));
 
-                    if (m == null)
+                    if (match == null)
                         throw new Exception("Syntax editor hasn't been created");
 
-                    return m;
+                    return match;
                 }
             }
             catch (Exception ex)
@@ -128,7 +128,7 @@ namespace PowerGui.AddOn.Impl
             var scriptEditor = new PsControlWrapper(this, InternalDebugger);
 
             // So that we can remove it from the collection when disposed
-            scriptEditor.Disposed += SDisposed;
+            scriptEditor.Disposed += EditorDisposed;
             // The list is shared with the debugger callback and dispose handler, which may run on
             // other threads.
             lock (Locker)
@@ -144,7 +144,7 @@ namespace PowerGui.AddOn.Impl
             var scriptEditor = new PsControlWrapper(this, InternalDebugger);
 
             // So that we can remove it from the collection when disposed
-            scriptEditor.Disposed += SDisposed;
+            scriptEditor.Disposed += EditorDisposed;
             lock (Locker)
             {
                 _syntaxEditors.Add(scriptEditor);
@@ -188,7 +188,7 @@ namespace PowerGui.AddOn.Impl
             get { return InternalDebugger; }
         }
 
-        private void SDisposed(object sender, EventArgs e)
+        private void EditorDisposed(object sender, EventArgs e)
         {
             lock (Locker)
             {

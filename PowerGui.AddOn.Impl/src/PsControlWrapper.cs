@@ -11,7 +11,6 @@ using ActiproSoftware.SyntaxEditor;
 using Quest.PowerGUI.Engine.Shared;
 using Quest.PowerGUI.ScriptEditor;
 using Quest.PowerGUI.ScriptEditor.Shared;
-using Eval = System.Management.Automation.Runspaces;
 using PowerGui.AddOn.Interfaces;
 using PowerGuiVsx.Core;
 
@@ -150,16 +149,12 @@ namespace PowerGui.AddOn.Impl
         }
         public void ShowPrintDialog()
         {
-            Control control = this.EditorControl;
-            PSSyntaxEditorControl pSSyntaxEditorControl = (control as PSSyntaxEditorControl);
-            pSSyntaxEditorControl.Print();
+            Print();
         }
 
         public void ShowPageSetupForm()
         {
-            Control control = this.EditorControl;
-            PSSyntaxEditorControl pSSyntaxEditorControl = (control as PSSyntaxEditorControl);
-            pSSyntaxEditorControl.ShowPageSetupForm(pSSyntaxEditorControl);
+            ShowPageSetupForm(this);
         }
 
         public IEditorFontAndColors FontAndColors
