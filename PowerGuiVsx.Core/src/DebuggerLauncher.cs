@@ -29,7 +29,7 @@ namespace PowerGuiVsx.Core
         internal ConfigLoader ConfigLoader { get; set; }
         #endregion
 
-        #region Implementation of Ilauncher
+        #region Implementation of IDebuggerLauncher
 
         /// <summary>
         /// Launches the debugger for the script open in the current editor.
@@ -72,7 +72,7 @@ namespace PowerGuiVsx.Core
             DebugEventManager manager = new DebugEventManager(factory, ConfigLoader, Debugger);
             // If the callback cannot be registered, nothing is launched, because debug events
             // would have no handler.
-            if (debugger.AdviseDebugEventCallback((object)manager) != VSConstants.S_OK)
+            if (debugger.AdviseDebugEventCallback(manager) != VSConstants.S_OK)
             {
                 Trace.WriteLine("Failed to advise the UI of debug events.");
                 if (ptr != IntPtr.Zero)

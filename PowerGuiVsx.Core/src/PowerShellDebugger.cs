@@ -13,7 +13,6 @@ using Quest.PowerGUI.ScriptEditor.Shared.Debugger;
 using PowerGui.AddOn.Interfaces;
 using PowerGui.AddOn.Impl;
 using EventArgs = System.EventArgs;
-using SystemEvents = System;
 using SEPosition = Quest.PowerGUI.ScriptEditor.Shared.SEPosition;
 using PowerGuiVsx.Interfaces;
 using Microsoft.VisualStudio.TextManager.Interop;
@@ -197,7 +196,7 @@ namespace PowerGuiVsx.Core
             OnScriptFailed(new PipelineStateInfo(e));
         }
 
-        public void UpdateSettings(object sender, SystemEvents.EventArgs e)
+        public void UpdateSettings(object sender, EventArgs e)
         {
             // With no shell yet, nothing is saved, but completion is still signalled so waiting
             // callers are released.
@@ -282,8 +281,7 @@ namespace PowerGuiVsx.Core
 
                     // Only the activity id, activity and status description are copied into the
                     // new record.
-                    ProgressRecord record = null;
-                    record = new ProgressRecord(param.Record.ActivityId, param.Record.Activity, param.Record.StatusDescription);
+                    ProgressRecord record = new ProgressRecord(param.Record.ActivityId, param.Record.Activity, param.Record.StatusDescription);
                     OnWriteProgress(record);
                     break;
             }
@@ -344,29 +342,29 @@ namespace PowerGuiVsx.Core
 
         static object locker = new object();
 
-        public event System.EventHandler ScriptStarted;
+        public event EventHandler ScriptStarted;
 
-        public event System.EventHandler ScriptCompleted;
+        public event EventHandler ScriptCompleted;
 
-        public event System.EventHandler<PowerGui.AddOn.Interfaces.EventArgs<PowerGui.AddOn.Interfaces.IPipelineStateInfo>> ScriptFailed;
+        public event EventHandler<EventArgs<IPipelineStateInfo>> ScriptFailed;
 
-        public event System.EventHandler<PowerGui.AddOn.Interfaces.EventArgs<PowerGui.AddOn.Interfaces.IScriptPosition>> ScriptSuspended;
+        public event EventHandler<EventArgs<IScriptPosition>> ScriptSuspended;
 
-        public event System.EventHandler ScriptResumed;
+        public event EventHandler ScriptResumed;
 
-        public event System.EventHandler<PowerGui.AddOn.Interfaces.EventArgs<PowerGui.AddOn.Interfaces.IScriptEditor, bool>> ActivateEditor;
+        public event EventHandler<EventArgs<IScriptEditor, bool>> ActivateEditor;
 
-        public event System.EventHandler<PowerGui.AddOn.Interfaces.EventArgs<string>> Write;
+        public event EventHandler<EventArgs<string>> Write;
 
-        public event System.EventHandler<PowerGui.AddOn.Interfaces.EventArgs<string>> WriteWarning;
+        public event EventHandler<EventArgs<string>> WriteWarning;
 
-        public event System.EventHandler<PowerGui.AddOn.Interfaces.EventArgs<string>> WriteError;
+        public event EventHandler<EventArgs<string>> WriteError;
 
-        public event System.EventHandler<PowerGui.AddOn.Interfaces.EventArgs<string>> WriteVerbose;
+        public event EventHandler<EventArgs<string>> WriteVerbose;
 
-        public event System.EventHandler<PowerGui.AddOn.Interfaces.EventArgs<string>> WriteDebug;
+        public event EventHandler<EventArgs<string>> WriteDebug;
 
-        public event System.EventHandler<PowerGui.AddOn.Interfaces.EventArgs<System.Management.Automation.ProgressRecord>> WriteProgress;
+        public event EventHandler<EventArgs<ProgressRecord>> WriteProgress;
 
         public System.Management.Automation.Runspaces.Runspace Runspace 
         {
