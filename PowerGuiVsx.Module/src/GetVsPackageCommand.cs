@@ -1,5 +1,6 @@
 using System;
 using System.Management.Automation;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.Win32;
 using PowerGuiVsx.Module.Objects;
@@ -19,7 +20,7 @@ namespace PowerGuiVsx.Module
         throw new NullReferenceException("Failed to retreive local registry service.");
 
       string localRegistryRoot;
-      if (serviceLocal.GetLocalRegistryRoot(out localRegistryRoot) != 0)
+      if (serviceLocal.GetLocalRegistryRoot(out localRegistryRoot) != VSConstants.S_OK)
         throw new ArgumentException("Cannot access local registry root.");
 
 

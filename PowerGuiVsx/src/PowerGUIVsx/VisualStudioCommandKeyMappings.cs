@@ -42,19 +42,17 @@ namespace PowerGUIVsx
 							
 							if (bindings != null && bindings.Length > 0)
 							{
-								List<string> _bindings = GetBindings(bindings);
-	
 								Keys keys = Keys.None;
-								foreach (var binding in _bindings)
+								foreach (var binding in GetBindings(bindings))
 								{
-									Keys _key;
+									Keys key;
 									// Case-insensitive parse; a part that isn't a Keys name is
 									// skipped rather than failing the whole lookup.
-									if (Enum.TryParse(binding, true, out _key))
+									if (Enum.TryParse(binding, true, out key))
 									{
 										// All bindings are OR-ed into one value, so two different
 										// shortcuts would merge into a single combined key set.
-										keys |= _key;
+										keys |= key;
 									}
 								}
 	
@@ -80,9 +78,8 @@ namespace PowerGUIVsx
 		{
 			// Drops the scope prefix before "::" and splits the rest into its keys, so
 			// "Global::Ctrl+F9" becomes "Control" and "F9"; "Ctrl" is the IDE's name for Control.
-			List<string> _bindings = bindings.Select(binding => binding.ToString().IndexOf("::") >= 0 ? binding.ToString().Substring(binding.ToString().IndexOf("::") + 2) : binding.ToString())
+			return bindings.Select(binding => binding.ToString().IndexOf("::") >= 0 ? binding.ToString().Substring(binding.ToString().IndexOf("::") + 2) : binding.ToString())
 				.SelectMany(binding => binding.Replace("Ctrl", "Control").Split('+')).ToList();
-		    return _bindings;
 		}
 	}
 }
